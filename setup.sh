@@ -7,6 +7,7 @@ if ! command -v mono-service >/dev/null || ! command -v pg_ctlcluster >/dev/null
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-complete postgresql libsqlite3-0 python3 >/dev/null
 fi
+[ -d /etc/postgresql/15/main ] || pg_createcluster 15 main
 pg_ctlcluster 15 main status >/dev/null || pg_ctlcluster 15 main start
 admin() { runuser -u postgres -- psql -qtA -c "$1"; }
 [ "$(admin "SELECT 1 FROM pg_roles WHERE rolname = 'dravaria'")" = 1 ] || admin "CREATE ROLE dravaria LOGIN PASSWORD 'dravaria'"

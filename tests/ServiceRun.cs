@@ -1,5 +1,6 @@
 using Common.GlobalProperties;
 using Npgsql;
+using ServiceStack.Text;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -66,6 +67,11 @@ namespace Tests
 			Directory.Delete(Root, true);
 		}
 
+		/// <summary>
+		/// No error logged but ServiceStack's own licence check, which stays in force.
+		/// </summary>
+		public void AssertNoOtherError() => Assert.DoesNotContain(LogText.Split('\n'), line => line.Contains(" ERROR ") && !line.Contains("ServiceStack.LicenseException"));
+
 		public static void WaitFor(Func<bool> condition, int seconds, string what)
 		{
 			var until = DateTime.Now.AddSeconds(seconds);
@@ -102,12 +108,9 @@ namespace Tests
 
 		public StandIn(string mode, params string[] args)
 		{
-			var listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-			listener.Stop();
+			Port = FreePort();
 			string script = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/standins.py"));
-			var start = new ProcessStartInfo("python3", $"{script} {mode} {Port} " + string.Join(" ", args.Select(a => "'" + a + "'"))) { UseShellExecute = false, RedirectStandardOutput = true };
+			var start = new ProcessStartInfo("python3", $"{script} {mode} {Port} " + string.Join(" ", args.Select(a => "\"" + a + "\""))) { UseShellExecute = false, RedirectStandardOutput = true };
 			_process = Process.Start(start);
 			_process.OutputDataReceived += (s, e) => { lock (_output) _output.AppendLine(e.Data); };
 			_process.BeginOutputReadLine();
@@ -115,6 +118,25 @@ namespace Tests
 		}
 
 		public string Output { get { lock (_output) return _output.ToString(); } }
+
+		/// <summary>
+		/// The body of the first request it got on a path that ends with the one given.
+		/// </summary>
+		public JsonObject Request(string path)
+		{
+			ServiceRun.WaitFor(() => Output.Contains(path + " "), 60, path);
+			string line = Output.Split('\n').First(l => l.Contains(path + " "));
+			return JsonObject.Parse(line.Substring(line.IndexOf(' ') + 1));
+		}
+
+		public static int FreePort()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			return port;
+		}
 
 		public void Dispose() => _process.Kill();
 	}
