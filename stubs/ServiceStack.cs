@@ -1,7 +1,6 @@
 // Stand-in for ServiceStack's host and client (ServiceStack, ServiceStack.Client, ServiceStack.Interfaces), which no
 // package registry here serves: only the members that the service calls, over HttpListener and WebClient.
 using ServiceStack.Text;
-using System;
 using System.Net;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -38,32 +37,24 @@ namespace ServiceStack
 		}
 	}
 
-	public abstract class ServiceStackHost : IDisposable
+	public abstract class ServiceStackHost
 	{
-		protected ServiceStackHost(string serviceName, params Assembly[] assembliesWithServices)
-		{
-			ServiceName = serviceName;
-		}
-
-		public string ServiceName { get; }
-
 		public virtual ServiceStackHost Init() => this;
 
 		public abstract ServiceStackHost Start(string urlBase);
 
 		public abstract void Stop();
-
-		public void Dispose() => Stop();
 	}
 
 	/// <summary>
-	/// Listens on the url given to Start; no service of this program is registered, so each request is answered 404.
+	/// Listens on the url given to Start. The services would be found in the assemblies given; this program holds none,
+	/// so each request is answered 404.
 	/// </summary>
 	public abstract class AppHostHttpListenerBase : ServiceStackHost
 	{
 		private HttpListener _listener;
 
-		protected AppHostHttpListenerBase(string serviceName, params Assembly[] assembliesWithServices) : base(serviceName, assembliesWithServices)
+		protected AppHostHttpListenerBase(string serviceName, params Assembly[] assembliesWithServices)
 		{
 		}
 

@@ -11,7 +11,7 @@ namespace Common.Helper.Extention
 
 		public static int? ToIntOrNull(this string value) => int.TryParse(value, out int result) ? result : (int?)null;
 
-		public static int? ToIntOrNull(this System.Enum value) => value == null ? (int?)null : Convert.ToInt32(value);
+		public static int? ToIntOrNull(this System.Enum value) => Convert.ToInt32(value);
 
 		public static int ToInt(this double value) => (int)value;
 

@@ -75,7 +75,7 @@ namespace DbManager
 	/// </summary>
 	public class DbManager : IDbOnStartup, IDbItems, IDbServerConfig
 	{
-		public const string DefaultCategory = "Default";
+		private const string DefaultCategory = "Default";
 
 		public static void Instance(out IDbOnStartup onStartup, out IDbItems items, out IDbServerConfig serverConfig)
 		{

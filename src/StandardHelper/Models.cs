@@ -25,20 +25,20 @@ namespace StandardHelper.Models.Internal
 	}
 
 	/// <summary>
-	/// Tells the clients that the licence has expired, or when it expires and how many days are left.
+	/// Tells the clients that the licence has expired, or when it expires and how many days are left; an unlimited licence never expires.
 	/// </summary>
 	public class LicenseExpirationInfo
 	{
-		public LicenseExpirationInfo(bool isExpired, bool isDisabled, DateTime? expiration, int daysLeft)
+		public LicenseExpirationInfo(bool isExpired, bool isUnlimited, DateTime? expiration, int daysLeft)
 		{
 			IsExpired = isExpired;
-			IsDisabled = isDisabled;
+			IsUnlimited = isUnlimited;
 			Expiration = expiration;
 			DaysLeft = daysLeft;
 		}
 
 		public bool IsExpired { get; set; }
-		public bool IsDisabled { get; set; }
+		public bool IsUnlimited { get; set; }
 		public DateTime? Expiration { get; set; }
 		public int DaysLeft { get; set; }
 	}
