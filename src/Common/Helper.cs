@@ -154,7 +154,7 @@ namespace Common.Helper
 	}
 
 	/// <summary>
-	/// A SQLite file in the program's folder. Values go in as parameters.
+	/// The SQLite file AppContext.BaseDirectory + name, as getLicence looks for it. Values go in as parameters.
 	/// </summary>
 	public class SqlLiteHelper
 	{
