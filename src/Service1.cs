@@ -568,9 +568,9 @@ namespace Service
 							if (!addressHo.IsNullOrEmpties())
 							{
 								var client = new ServiceStack.JsonServiceClient($"http://{addressHo}:{port}/");
-								GlobalServerProperty.Instance().Client = client;
 								var response = client.Post(new LoginRequest("ServerBo", "<HO_SERVER_PASSWORD>", 44L.ToString(), null, null, ClientType.Server));
 								GlobalServerProperty.Instance().Token = response.Token;
+								GlobalServerProperty.Instance().Client = client;
 							}
 							else
 							{
@@ -581,7 +581,6 @@ namespace Service
 					catch (Exception ex)
 					{
 						Common.Helper.Logger.Error(ex);
-						throw;
 					}
 					finally
 					{

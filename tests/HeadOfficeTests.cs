@@ -23,6 +23,18 @@ namespace Tests
 		}
 
 		[Fact]
+		public void ShopLogsInOnceItsHeadOfficeAnswers()
+		{
+			using (var headOffice = new StandIn("headoffice", "ServerBo", "<HO_SERVER_PASSWORD>"))
+				asShop("localhost:" + StandIn.FreePort(), run =>
+				{
+					ServiceRun.WaitFor(() => run.LogText.Contains("ERROR System.Net.WebException"), 10, "the failed login");
+					ServiceRun.Sql("UPDATE ServerConfig SET AddressHO = @p0", "localhost:" + headOffice.Port);
+					ServiceRun.WaitFor(() => headOffice.Output.Contains("-> 200 {'Token'"), 45, "the token on the next round");
+				});
+		}
+
+		[Fact]
 		public void ShopWithoutHeadOfficeAddressLogsIt()
 		{
 			asShop(null, run => ServiceRun.WaitFor(() => run.LogText.Contains("ERROR Address HO not set"), 10, "the missing address"));
