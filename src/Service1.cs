@@ -161,9 +161,8 @@ namespace Service
 				var d = "<SERVICESTACK_LICENSE_KEY>";
 				Licensing.RegisterLicense(d);
 				_appHost = new AppHost();
-				var c = (ServiceStackHost)_appHost;
-				c.Init();
-				c.Start(ListeningOn);
+				_appHost.Init();
+				_appHost.Start(ListeningOn);
 			}
 			catch (Exception ex)
 			{
@@ -185,12 +184,12 @@ namespace Service
 
 		private void openDB()
 		{
-			var a = ConfigurationManager.AppSettings["AddressDb"] ?? "localhost";
-			GlobalServerProperty.Instance().ServerAddress = a;
+			var addressDb = ConfigurationManager.AppSettings["AddressDb"] ?? "localhost";
+			GlobalServerProperty.Instance().ServerAddress = addressDb;
 			GlobalStaticMethods.ServerDbName = GlobalStaticMethods.DbNameOrDefault(ConfigurationManager.AppSettings["DbName"]);
 			Logger.Info("Server database: " + GlobalStaticMethods.ServerDbName);
-			DatabaseEntities.Init(a, GlobalStaticMethods.UserDb, GlobalStaticMethods.PswDb, GlobalStaticMethods.ServerDbName);
-			DbManager.DbManager.Instance(out IDbOnStartup db_Category, out IDbItems db_ItemsCategory, out IDbServerConfig db_serverConfig);
+			DatabaseEntities.Init(addressDb, GlobalStaticMethods.UserDb, GlobalStaticMethods.PswDb, GlobalStaticMethods.ServerDbName);
+			DbManager.DbManager.Instance(out IDbOnStartup db_Category, out IDbItems db_Items, out IDbServerConfig db_serverConfig);
 			Thread.Sleep(1000);
 			db_Category.SetCategory();
 			ServerConfigModel serverConfig = db_serverConfig.GetServerConfig();
@@ -539,10 +538,10 @@ namespace Service
 
 		private void SetCheckerUpdate()
 		{
-			var gg = AppDomain.CurrentDomain.BaseDirectory.Trim().Substring(0, 1) + ":\\Cyneren\\CynerenUpdateChecker";
-			Directory.CreateDirectory(gg);
+			var checkerFolder = AppDomain.CurrentDomain.BaseDirectory.Trim().Substring(0, 1) + ":\\Cyneren\\CynerenUpdateChecker";
+			Directory.CreateDirectory(checkerFolder);
 			string txtJson = JsonSerializer.SerializeToString(new ServiceUpdateModel() { Directory = GlobalServerProperty.Instance().ServerBasePath, CynerenAppType = CynerenAppType.Service, Version = GlobalServerProperty.Instance().ServerVersion }, typeof(ServiceUpdateModel));
-			File.WriteAllText($"{gg}\\{CynerenAppType.Service}.cynerenCfg", txtJson);
+			File.WriteAllText($"{checkerFolder}\\{CynerenAppType.Service}.cynerenCfg", txtJson);
 		}
 
 		private void initClientToHO()
@@ -568,7 +567,7 @@ namespace Service
 							if (!addressHo.IsNullOrEmpties())
 							{
 								var client = new ServiceStack.JsonServiceClient($"http://{addressHo}:{port}/");
-								var response = client.Post(new LoginRequest("ServerBo", "<HO_SERVER_PASSWORD>", 44L.ToString(), null, null, ClientType.Server));
+								var response = client.Post(new LoginRequest("ServerBo", "<HO_SERVER_PASSWORD>", GlobalServerProperty.Instance().ServerVersion.ToString(), null, null, ClientType.Server));
 								GlobalServerProperty.Instance().Token = response.Token;
 								GlobalServerProperty.Instance().Client = client;
 							}
