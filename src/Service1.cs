@@ -196,16 +196,16 @@ namespace Service
 			GlobalServerProperty.Instance().ServerType = serverConfig.ServerType;
 		}
 
-		private void start<ServerFunction>(bool isAsync = true) where ServerFunction : Common.FunctionsHelper.ServerFunction
+		private void start<TFunction>(bool isAsync = true) where TFunction : ServerFunction
 		{
-			var task = System.Threading.Tasks.Task.Run(() =>
+			var task = Task.Run(() =>
 			{
 				try
 				{
-					ServerFunction functionInstance = (ServerFunction)Activator.CreateInstance(typeof(ServerFunction));
+					TFunction functionInstance = (TFunction)Activator.CreateInstance(typeof(TFunction));
 					functionInstance.Start();
-					if (_functions.TryAdd(typeof(ServerFunction).Name, functionInstance))
-						Logger.Info("Start function: " + typeof(ServerFunction).Name);
+					if (_functions.TryAdd(typeof(TFunction).Name, functionInstance))
+						Logger.Info("Start function: " + typeof(TFunction).Name);
 				}
 				catch (Exception ex)
 				{
@@ -546,7 +546,7 @@ namespace Service
 
 		private void initClientToHO()
 		{
-			System.Threading.Tasks.Task.Run(() =>
+			Task.Run(() =>
 			{
 				while (_continue)
 				{
@@ -566,7 +566,7 @@ namespace Service
 								port = ipAndPort[1];
 							if (!addressHo.IsNullOrEmpties())
 							{
-								var client = new ServiceStack.JsonServiceClient($"http://{addressHo}:{port}/");
+								var client = new JsonServiceClient($"http://{addressHo}:{port}/");
 								var response = client.Post(new LoginRequest("ServerBo", "<HO_SERVER_PASSWORD>", GlobalServerProperty.Instance().ServerVersion.ToString(), null, null, ClientType.Server));
 								GlobalServerProperty.Instance().Token = response.Token;
 								GlobalServerProperty.Instance().Client = client;
@@ -579,7 +579,7 @@ namespace Service
 					}
 					catch (Exception ex)
 					{
-						Common.Helper.Logger.Error(ex);
+						Logger.Error(ex);
 					}
 					finally
 					{
