@@ -1,6 +1,7 @@
 using System.ServiceProcess;
 using System.Threading;
 using System;
+using System.Reflection;
 
 namespace Service
 {
@@ -19,7 +20,7 @@ namespace Service
 
             // The program runs as a console program when started by a user. It runs under the
             // service control manager otherwise.
-            if (System.Environment.UserInteractive)
+            if (Environment.UserInteractive)
             {
                 RunInteractive(ServicesToRun);
             }
@@ -36,7 +37,7 @@ namespace Service
 
       // OnStart and OnStop are protected, so they are called through reflection. An empty array
       // stands for no start parameters.
-      var onStartMethod = typeof(ServiceBase).GetMethod("OnStart", global::System.Reflection.BindingFlags.Instance | global::System.Reflection.BindingFlags.NonPublic);
+      var onStartMethod = typeof(ServiceBase).GetMethod("OnStart", BindingFlags.Instance | BindingFlags.NonPublic);
       foreach (ServiceBase service in ServicesToRun)
       {
         Console.WriteLine("Starting " + service.ServiceName + " ...");
@@ -54,7 +55,7 @@ namespace Service
         new ManualResetEvent(false).WaitOne();
       }
 
-      var onStopMethod = typeof(ServiceBase).GetMethod("OnStop", global::System.Reflection.BindingFlags.Instance | global::System.Reflection.BindingFlags.NonPublic);
+      var onStopMethod = typeof(ServiceBase).GetMethod("OnStop", BindingFlags.Instance | BindingFlags.NonPublic);
       foreach (ServiceBase service in ServicesToRun)
       {
         Console.WriteLine("Stopping " + service.ServiceName + " ...");
